@@ -139,7 +139,7 @@ public sealed class FanController : IDisposable
             recentRpm.Clear();
             computer.Open();
             Refresh();
-            firmwareFans.Refresh(forceMotherboard: true, forceGraphics: true);
+            firmwareFans.Refresh(useInventory: true, force: true);
             LoadCalibration();
             Describe("detect");
             return true;
@@ -335,7 +335,7 @@ public sealed class FanController : IDisposable
             bool connected = fans.Any(f => f?["presence"]?.GetValue<string>() is "connected" or "stopped");
             // The firmware view is only forced to refresh when nothing else shows a fan, and its
             // Windows readings are only added in that case too.
-            firmwareFans.Refresh(forceMotherboard: !connected, forceGraphics: false);
+            firmwareFans.Refresh(useInventory: !connected, force: !connected);
             foreach (var firmware in firmwareFans.Readings)
                 if (firmware.Source != "windows" || !connected)
                     fans.Add(ReadOnlyFan(firmware.Id, firmware.Source, firmware.Name, firmware.Rpm));
