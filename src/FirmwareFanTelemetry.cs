@@ -284,7 +284,7 @@ sealed class FirmwareFanTelemetry
                     if (fans.Any(fan => fan.Rpm is not null)) return fans;
                 }
         }
-        catch (ManagementException e) when (unchecked((uint)e.ErrorCode) == 0x80041010) { }
+        catch (ManagementException e) when (e.ErrorCode == ManagementStatus.InvalidClass) { }
         catch (Exception e) { Log.Write($"{name} fan telemetry unavailable: {e.GetType().Name}: {e.Message}"); }
         return [];
     }
@@ -308,9 +308,9 @@ sealed class FirmwareFanTelemetry
             // ACPI fan devices are searched only when Win32_Fan lists none. Inventory entries
             // never carry a speed.
             if (fans.Count > 0) return [.. fans];
-            using var searcher2 = Wmi(@"root\cimv2", "SELECT DeviceID, Name, HardwareID, CompatibleID FROM Win32_PnPEntity WHERE Present = TRUE AND PNPClass = 'System'");
-            using var devices2 = searcher2.Get();
-            foreach (ManagementObject device in devices2)
+            using var pnpSearcher = Wmi(@"root\cimv2", "SELECT DeviceID, Name, HardwareID, CompatibleID FROM Win32_PnPEntity WHERE Present = TRUE AND PNPClass = 'System'");
+            using var pnpDevices = pnpSearcher.Get();
+            foreach (ManagementObject device in pnpDevices)
                 using (device)
                     if (device["DeviceID"] is string id && (IsAcpiFan(device["HardwareID"] as string[]) || IsAcpiFan(device["CompatibleID"] as string[])))
                         fans.Add(new($"windows/acpi/{id}", "windows", device["Name"] as string ?? "", null));
