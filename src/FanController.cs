@@ -206,7 +206,7 @@ public sealed class FanController : IDisposable
     private double? GpuTemperature() => AllHardware().Where(Gpu)
         .SelectMany(h => h.Sensors)
         .Where(s => s.SensorType == SensorType.Temperature && s.Name == "GPU Core")
-        .Select(s => s.Value is { } v ? (double?)v : null)
+        .Select(s => (double?)s.Value)
         .Where(v => v is > 5 and < 125)
         .FirstOrDefault();
 
@@ -313,7 +313,7 @@ public sealed class FanController : IDisposable
             }
             // Tachometers already paired with a control are not listed a second time as read-only
             // fans.
-            var manualFanIds = fanList
+            var pairedTachometerIds = fanList
                 .Where(f => f.Tach is not null)
                 .Select(f => f.Tach!.Identifier.ToString()!)
                 .ToHashSet();
@@ -322,7 +322,7 @@ public sealed class FanController : IDisposable
                     s.SensorType == SensorType.Fan && s.Value is >= 0))
                 {
                     var id = sensor.Identifier.ToString()!;
-                    if (manualFanIds.Contains(id)) continue;
+                    if (pairedTachometerIds.Contains(id)) continue;
                     var value = sensor.Value!.Value;
                     // Board tachometers only appear once they have turned at least once; GPU
                     // tachometers always do.
@@ -330,8 +330,6 @@ public sealed class FanController : IDisposable
                     if (Gpu(device) || observedTachometers.Contains(id))
                         fans.Add(ReadOnlyFan(id, Gpu(device) ? "gpu" : "tachometer", sensor.Name, value));
                 }
-            // Decides whether the firmware view is forced and whether its Windows readings are
-            // shown.
             bool connected = fans.Any(f => f?["presence"]?.GetValue<string>() is "connected" or "stopped");
             // The firmware view is only forced to refresh when nothing else shows a fan, and its
             // Windows readings are only added in that case too.
@@ -606,7 +604,7 @@ public sealed class FanController : IDisposable
         float[] steps = [100, 90, 80, 70, 60, 50, 40, 30, MinimumBoardDuty];
         var readings = new Dictionary<string, List<(float Duty, float RpmReading)>>();
         // The last duty written to each fan, kept so the walk can give back exactly those fans.
-        var done = new Dictionary<string, ManualFan>();
+        var written = new Dictionary<string, ManualFan>();
         string? result = null;
         try
         {
@@ -623,7 +621,7 @@ public sealed class FanController : IDisposable
                         var floor = fan.OnGpu ? fan.Control.Control.MinSoftwareValue : MinimumBoardDuty;
                         if (steps[i] < floor) continue;
                         var control = fan.Control.Control;
-                        done[fan.Id] = new ManualFan(control, steps[i]);
+                        written[fan.Id] = new ManualFan(control, steps[i]);
                         control.SetSoftware(steps[i]);
                     }
                 }
@@ -664,12 +662,12 @@ public sealed class FanController : IDisposable
         lock (gate)
         {
             // What was changed is what gets given back, not what the walk was doing when it stopped.
-            foreach (var (id, control) in done) manual[id] = control;
+            foreach (var (id, fan) in written) manual[id] = fan;
             if (!RestoreAllLocked(result ?? "calibrated")) result = "restoreUnconfirmed";
             if (result is null)
             {
                 var tables = new Dictionary<string, FanTable>();
-                var stopped = new List<string>();
+                var notConnected = new List<string>();
                 foreach (var fan in Fans())
                 {
                     if (!readings.TryGetValue(fan.Id, out var series)) continue;
@@ -678,15 +676,15 @@ public sealed class FanController : IDisposable
                     if (table is not null) tables[fan.Id] = table;
                     else if (!fan.OnGpu && series.All(r => r.RpmReading <= 0))
                         // A board channel that never turned at any duty is taken as not connected.
-                        stopped.Add(fan.Id);
+                        notConnected.Add(fan.Id);
                 }
                 // A failed save is only logged; the fans have already been given back.
-                try { store.Replace(tables, stopped); }
+                try { store.Replace(tables, notConnected); }
                 catch (Exception e) { Log.Write($"fans.json not saved: {e.Message}"); }
                 // Presence history from before the run would still hold readings taken at
                 // calibration duties.
                 recentRpm.Clear();
-                Log.Write($"calibration done: {string.Join(", ", tables.Select(t => $"{t.Key} {t.Value.MinRpm:0}-{t.Value.MaxRpm:0} RPM from {t.Value.MinimumDuty:0}%"))}; not connected {stopped.Count}");
+                Log.Write($"calibration done: {string.Join(", ", tables.Select(t => $"{t.Key} {t.Value.MinRpm:0}-{t.Value.MaxRpm:0} RPM from {t.Value.MinimumDuty:0}%"))}; not connected {notConnected.Count}");
             }
             else Log.Write($"calibration stopped: {result}");
             calibrationResult = result ?? "done";
